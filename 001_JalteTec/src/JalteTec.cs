@@ -639,6 +639,27 @@ namespace JalteTec
 
     }
 
+    /// <summary>How RunCore starts the script: directly, in limited mode, through the
+    /// scheduled task or through the UAC prompt.</summary>
+    internal enum Step { Script, ScriptLimited, Task, Elevate }
+
+    /// <summary>The package holds every file the launcher starts, and the script's signature
+    /// verifies.</summary>
+    internal static class PackageIntegrity
+    {
+        internal static bool Verify(string dir, out string issue)
+        {
+            string script = Path.Combine(dir ?? string.Empty, "JalteTec.ps1");
+            foreach (string name in new[] { "JalteTec.ps1", "JalteTec.ps1.sig", "JalteTecApp.exe" })
+            {
+                if (File.Exists(Path.Combine(dir ?? string.Empty, name))) continue;
+                issue = "нет файла " + name;
+                return false;
+            }
+            return ScriptIntegrity.Verify(script, out issue);
+        }
+    }
+
     /// <summary>Pure argument rules, kept free of UI so they can be exercised without a
     /// window.</summary>
     internal static class Cli

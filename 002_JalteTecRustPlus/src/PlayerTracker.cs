@@ -958,7 +958,7 @@ namespace JalteTec.RustPlus
             try
             {
                 SteamInput p = SteamIds.Parse(input);
-                if (p.Kind == SteamInputKind.BadInput) { r.Error = "Не похоже на ссылку Steam или Steam ID"; return r; }
+                if (p.Kind == SteamInputKind.Invalid) { r.Error = "Не похоже на ссылку Steam или Steam ID"; return r; }
                 string id64 = p.Kind == SteamInputKind.Id64 ? p.Value : null;
 
                 if (id64 == null && c.Key.Length > 0)
