@@ -70,8 +70,8 @@ public static class Tg {
         // The cut starts one character short of max so that the ellipsis fits in the same budget.
         // For max = 10 the text keeps at most 9 characters before "…".
         int cut = max - 1;
-        int lt = s.LastIndexOf('<', cut);
-        int gt = s.LastIndexOf('>', cut);
+        int lt = s.LastIndexOf('<', cut - 1 < 0 ? 0 : cut - 1);
+        int gt = s.LastIndexOf('>', cut - 1 < 0 ? 0 : cut - 1);
         // If a '<' comes after the last '>' before the cut, the cut moves back to that '<' so no
         // half-written tag is kept.
         if (lt > gt) cut = lt; // тег начался до среза - не рвём его пополам
