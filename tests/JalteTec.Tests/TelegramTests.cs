@@ -130,7 +130,7 @@ namespace JalteTec.Tests
             Send("статус");
             Assert.Equal("статус", Next(e => e.Kind == "Update").Update.Text);
             Thread.Sleep(300);   // a poll that had not moved the offset would bring them again at once
-            Assert.Empty(bot.Drain(100).Where(e => e.Kind == "Update"));
+            Assert.DoesNotContain(bot.Drain(100), e => e.Kind == "Update");
         }
 
         [Fact]
