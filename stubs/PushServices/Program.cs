@@ -23,7 +23,6 @@ static class Program
     static int checkinCut;
     static readonly Dictionary<ulong, ulong> devices = new Dictionary<ulong, ulong>();     // android id -> security token
     static readonly Dictionary<string, ulong> fcmTokens = new Dictionary<string, ulong>(); // FCM token -> android id
-    static readonly HashSet<string> expoTokens = new HashSet<string>();
     static readonly Dictionary<string, Dictionary<string, string>> registered = new Dictionary<string, Dictionary<string, string>>(); // auth -> device -> push token
 
     static void Main(string[] args)
@@ -130,7 +129,6 @@ static class Program
         else if (app.Length == 0 || deviceId.Length == 0) error = "appId and deviceId are required";
         if (error != null) { Answer(ctx, 400, "application/json", JsonSerializer.Serialize(new { errors = new[] { new { code = "VALIDATION_ERROR", message = error } } })); return; }
         string expo = "ExponentPushToken[" + Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(device + "/" + deviceId))).Substring(0, 22).Replace('+', '-').Replace('/', '_') + "]";
-        expoTokens.Add(expo);
         Answer(ctx, 200, "application/json", JsonSerializer.Serialize(new { data = new { expoPushToken = expo } }));
     }
 

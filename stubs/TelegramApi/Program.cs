@@ -156,7 +156,7 @@ static class Program
         catch (Exception) { } // the bot gave up waiting (a stopped long poll)
     }
 
-    // Parameters from the query string, then the body: JSON, form or multipart (files kept apart).
+    // Parameters from the query string, then the body: JSON or multipart (files kept apart).
     static JsonObject Params(HttpListenerRequest req, byte[] body, Dictionary<string, byte[]> files)
     {
         var p = new JsonObject();
@@ -165,11 +165,6 @@ static class Program
         if (body.Length == 0) return p;
         if (type.StartsWith("application/json"))
             foreach (var kv in JsonNode.Parse(body).AsObject()) p[kv.Key] = kv.Value?.DeepClone();
-        else if (type.StartsWith("application/x-www-form-urlencoded"))
-        {
-            var f = System.Web.HttpUtility.ParseQueryString(Encoding.UTF8.GetString(body));
-            foreach (string k in f.AllKeys) if (k != null) p[k] = f[k];
-        }
         else if (type.StartsWith("multipart/form-data"))
         {
             byte[] delim = Encoding.ASCII.GetBytes("--" + Regex.Match(type, "boundary=\"?([^\";]+)").Groups[1].Value);
@@ -207,7 +202,7 @@ static class Program
 
     static long L(JsonObject p, string k) { return long.TryParse(S(p, k), out long x) ? x : 0; }
 
-    // A JSON parameter may come as JSON or as a string holding JSON (forms, multipart).
+    // A JSON parameter may come as JSON or as a string holding JSON (multipart).
     static JsonNode J(JsonObject p, string k)
     {
         JsonNode n = p[k];

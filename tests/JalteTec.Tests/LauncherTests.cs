@@ -23,10 +23,11 @@ namespace JalteTec.Tests
             return dir;
         }
 
-        static int Launch(string dir, string args, out string stderr)
+        static int Launch(string dir, string args, out string stderr, string windows = null)
         {
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "JalteTec.exe") + "\" " + args);
             info.UseShellExecute = false;
+            if (windows != null) info.EnvironmentVariables["USER32_WINDOWS"] = windows;
             info.RedirectStandardError = true;
             info.RedirectStandardOutput = true;
             info.StandardErrorEncoding = System.Text.Encoding.UTF8;
@@ -64,10 +65,33 @@ namespace JalteTec.Tests
         }
 
         [Fact]
-        public void CloseRunningWithNoWindowsSucceeds()
+        public void CloseRunningEndsOnlyAppProcesses()
         {
-            string err;
-            Assert.Equal(0, Launch(NewPackage(), "--close-running", out err));
+            string dir = NewPackage();
+            var processes = new List<Process>();
+            foreach (string name in new[] { "JalteTecApp", "powershell", "other" })
+            {
+                File.Copy("/bin/sleep", Path.Combine(dir, name));
+                processes.Add(Process.Start(Path.Combine(dir, name), "60"));
+            }
+            // The app's main window, a titled WPF window of PowerShell, and the same of another program.
+            string windows = Path.Combine(dir, "windows.txt");
+            File.WriteAllText(windows,
+                "101\t" + processes[0].Id + "\t0\t1\tHwndWrapper[JalteTecApp;;1]\tJALTETEC\n" +
+                "102\t" + processes[1].Id + "\t1\t0\tHwndWrapper[powershell;;2]\tJalteTec\n" +
+                "103\t" + processes[2].Id + "\t1\t0\tHwndWrapper[other;;3]\tJalteTec\n");
+            try
+            {
+                string err;
+                Assert.Equal(0, Launch(dir, "--close-running", out err, windows));
+                Assert.True(processes[0].WaitForExit(5000));
+                Assert.True(processes[1].WaitForExit(5000));
+                Assert.False(processes[2].HasExited);
+            }
+            finally
+            {
+                foreach (Process p in processes) if (!p.HasExited) p.Kill();
+            }
         }
 
         [Fact]
