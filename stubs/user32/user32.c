@@ -59,7 +59,7 @@ static int find_window(uintptr_t handle, int index, struct window *w)
             field[k] = p;
             if (k < 5 && (p = strchr(p, '\t'))) *p++ = 0;
         }
-        if (k < 6 || !p) continue;
+        if (k < 6) continue;
         w->handle = (uintptr_t)strtoull(field[0], NULL, 10);
         if (w->handle == 0 || (handle ? w->handle != handle : i++ != index)) continue;
         w->pid = atoi(field[1]);
