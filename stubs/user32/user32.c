@@ -44,38 +44,42 @@ static void copy_field(char *to, size_t size, const char *from)
     to[n] = 0;
 }
 
-/* Fills w with the listed line for handle (0: the index-th line); 1 when found and alive. */
-static int find_window(uintptr_t handle, int index, struct window *w)
+/* Fills w from one line of the list; 0 for a malformed line or handle 0. */
+static int parse_line(char *line, struct window *w)
 {
-    const char *name = getenv("USER32_WINDOWS");
-    char line[2048];
-    FILE *f;
-    int i = 0, found = 0;
-    if (!name || !(f = fopen(name, "r"))) return 0;
-    while (!found && fgets(line, sizeof line, f)) {
-        char *field[6], *p = line;
-        int k;
-        for (k = 0; k < 6 && p; k++) {
-            field[k] = p;
-            if (k < 5 && (p = strchr(p, '\t'))) *p++ = 0;
-        }
-        if (k < 6) continue;
-        w->handle = (uintptr_t)strtoull(field[0], NULL, 10);
-        if (w->handle == 0 || (handle ? w->handle != handle : i++ != index)) continue;
-        w->pid = atoi(field[1]);
-        w->visible = atoi(field[2]);
-        w->main = atoi(field[3]);
-        copy_field(w->cls, sizeof w->cls, field[4]);
-        copy_field(w->title, sizeof w->title, field[5]);
-        found = 1;
+    char *field[6], *p = line;
+    int k;
+    for (k = 0; k < 6 && p; k++) {
+        field[k] = p;
+        if (k < 5 && (p = strchr(p, '\t'))) *p++ = 0;
     }
-    fclose(f);
-    return found && alive(w->pid);
+    if (k < 6) return 0;
+    w->handle = (uintptr_t)strtoull(field[0], NULL, 10);
+    w->pid = atoi(field[1]);
+    w->visible = atoi(field[2]);
+    w->main = atoi(field[3]);
+    copy_field(w->cls, sizeof w->cls, field[4]);
+    copy_field(w->title, sizeof w->title, field[5]);
+    return w->handle != 0;
 }
 
+static FILE *open_list(void)
+{
+    const char *name = getenv("USER32_WINDOWS");
+    return name ? fopen(name, "r") : NULL;
+}
+
+/* Fills w with the listed window hwnd; 1 when it is listed and its process alive. */
 static int lookup(void *hwnd, struct window *w)
 {
-    return hwnd && find_window((uintptr_t)hwnd, 0, w);
+    char line[2048];
+    FILE *f;
+    int found = 0;
+    if (!hwnd || !(f = open_list())) return 0;
+    while (!found && fgets(line, sizeof line, f))
+        found = parse_line(line, w) && w->handle == (uintptr_t)hwnd;
+    fclose(f);
+    return found && alive(w->pid);
 }
 
 int EnumWindows(enum_proc callback, void *lparam)
@@ -83,17 +87,16 @@ int EnumWindows(enum_proc callback, void *lparam)
     uintptr_t handles[256];
     int count = 0, i;
     struct window w;
-    const char *name = getenv("USER32_WINDOWS");
     char line[2048];
     FILE *f;
     /* All handles are taken before the first callback, whose own calls re-read the file. */
-    if (name && (f = fopen(name, "r"))) {
-        while (fgets(line, sizeof line, f)) count++;
+    if ((f = open_list())) {
+        while (count < 256 && fgets(line, sizeof line, f))
+            if (parse_line(line, &w) && alive(w.pid)) handles[count++] = w.handle;
         fclose(f);
     }
-    for (i = 0; i < count && i < 256; i++) handles[i] = find_window(0, i, &w) ? w.handle : 0;
-    for (i = 0; i < count && i < 256; i++)
-        if (handles[i] && !callback((void *)handles[i], lparam)) break;
+    for (i = 0; i < count; i++)
+        if (!callback((void *)handles[i], lparam)) break;
     return 1;
 }
 
