@@ -68,7 +68,7 @@ namespace JalteTec.RustPlus
         {
             if (mapSize <= 0) return string.Empty;
             double grid = GridSize(mapSize);
-            // A point exactly on the far edge passes this check, so col can reach the cell count.
+            // A point exactly on the far edge passes this check; it is clamped into the last column.
             if (x < 0 || y < 0 || x > grid || y > grid) return string.Empty;
             int col = (int)Math.Floor(x / GridCell);
             int cells = (int)Math.Floor(grid / GridCell);
@@ -76,6 +76,7 @@ namespace JalteTec.RustPlus
             int row = cells - 1 - (int)Math.Floor(y / GridCell);
             // y equal to the grid edge lands one row past the top, so it is clamped into row 0.
             if (row < 0) row = 0;
+            if (col >= cells) col = cells - 1;
             return ColumnName(col) + row.ToString(CultureInfo.InvariantCulture);
         }
 

@@ -86,7 +86,7 @@ namespace JalteTec.RustPlus
 		}
 
 		public bool IsConnected { get { return connected; } }
-		public bool IsRunning { get { return worker != null && !stopping; } }
+		public bool IsRunning { get { return worker != null && worker.IsAlive && !stopping; } }
 		public int QueueLength { get { return sendQueue.Count + priorityQueue.Count; } }
 		public DateTime ConnectedAt { get { return connectedAt; } }
 		/// <summary>
@@ -97,12 +97,15 @@ namespace JalteTec.RustPlus
 
 		public void Start()
 		{
-			if (worker != null) return;
+			// A worker that ended on its own (a drop with AutoReconnect off) is started again; the
+			// sender keeps running. After Stop nothing starts.
+			if (worker != null && (worker.IsAlive || stopping)) return;
 			stopping = false;
 			worker = new Thread(Run);
 			worker.IsBackground = true;
 			worker.Name = "RustPlus";
 			worker.Start();
+			if (sender != null) return;
 			sender = new Thread(SendLoop);
 			sender.IsBackground = true;
 			sender.Name = "RustPlusSend";

@@ -50,14 +50,16 @@ namespace JalteTec.RustPlus
 
         public string Status { get { lock (statusLock) return status; } }
         public string StatusText { get { lock (statusLock) return statusText; } }
-        public bool IsRunning { get { return pollThread != null && !stopping; } }
+        public bool IsRunning { get { return pollThread != null && pollThread.IsAlive && !stopping; } }
         public long Offset { get { return Interlocked.Read(ref offset); } set { Interlocked.Exchange(ref offset, value); } }
 
         public void Start()
         {
-            if (pollThread != null) return;
+            // After a refused token only the poll thread has ended, and only it starts again.
+            if (pollThread != null && (pollThread.IsAlive || stopping)) return;
             stopping = false;
             pollThread = new Thread(PollLoop); pollThread.IsBackground = true; pollThread.Name = "TelegramPoll"; pollThread.Start();
+            if (sendThread != null) return;
             sendThread = new Thread(SendLoop); sendThread.IsBackground = true; sendThread.Name = "TelegramSend"; sendThread.Start();
             photoThread = new Thread(PhotoLoop); photoThread.IsBackground = true; photoThread.Name = "TelegramPhoto"; photoThread.Start();
         }

@@ -370,9 +370,11 @@ namespace JalteTec.RustPlus
 
                 PlayerLog l = Log(kv.Key);
                 // An empty log takes the whole loaded history, including a still-open last
-                // session; the observed time is kept only when it is not in the future.
+                // session; the observed time is kept only when it is not in the future. A player
+                // already polled live outside Rust gets that open session closed at "seen".
                 if (l.Sessions.Count == 0)
                 {
+                    if (l.Observed && loaded.Count > 0 && loaded[loaded.Count - 1].StopUtc == DateTime.MinValue) Close(loaded[loaded.Count - 1], seen);
                     l.Sessions = loaded;
                     if (obs != DateTime.MinValue && l.LastObsUtc == DateTime.MinValue && obs <= nowUtc) l.LastObsUtc = obs;
                 }

@@ -128,7 +128,7 @@ namespace JalteTec.RustPlus.Login
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception ex) { result.Error = "снимок не сохранён: " + ex.Message; }
                     dlg.Close();
                 };
                 dlg.Shown += delegate
@@ -141,8 +141,8 @@ namespace JalteTec.RustPlus.Login
                 };
                 dlg.ShowDialog();
             }
-            // The runtime version is always reported, with the form's error added only when it set
-            // one.
+            // The runtime version is always reported, with the form's or the snapshot's error added
+            // only when one was set.
             return "ok " + ver + (string.IsNullOrEmpty(result.Error)
                 ? string.Empty : " error: " + result.Error);
         }

@@ -282,6 +282,18 @@ namespace JalteTec.Tests
             Assert.Equal(new[] { 240, 180, 120 }, s.Skip(1).Select(x => (int)(x.StopUtc - t0).TotalSeconds));
         }
 
+        [Fact]
+        public void LoadAfterLivePollClosesTheStoredOpenSessionAtSeen()
+        {
+            var core = new TrackerCore { IntervalSeconds = 60 };
+            var t0 = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+            long u0 = (long)(t0 - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+            core.Observe(Seen("online", null), t0.AddDays(1));
+            core.Load("{\"players\":{\"" + A + "\":{\"seen\":" + (u0 + 600) + ",\"obs\":" + (u0 + 600) + ",\"sessions\":[{\"s\":" + u0 + "}]}}}", t0.AddDays(1));
+            core.Observe(Seen("online", null), t0.AddDays(1).AddSeconds(60));
+            Assert.Equal(t0.AddSeconds(600), core.Sessions(A, 0).Single().StopUtc);
+        }
+
         static PlayerSession Ses(int month, int day, int hour, int minute, int length)
         {
             var start = new DateTime(2026, month, day, hour, minute, 0, DateTimeKind.Utc);
