@@ -339,7 +339,7 @@ namespace JalteTec
         {
             try
             {
-                AllowSetForegroundWindow(-1);
+                AllowSetForegroundWindow(ASFW_ANY);
                 string schtasks = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "schtasks.exe");
                 // Tasks live under the \JalteTec folder. The name is quoted in case it
                 // contains a space.
@@ -564,8 +564,8 @@ namespace JalteTec
         {
             // The limited-query right is enough for the image name and is granted for more
             // processes than full query access.
-            const uint QUERY_LIMITED = 0x1000;
-            IntPtr process = OpenProcess(QUERY_LIMITED, false, pid);
+            const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
+            IntPtr process = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
             if (process == IntPtr.Zero) return null;
             try
             {
