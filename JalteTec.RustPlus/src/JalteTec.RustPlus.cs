@@ -59,8 +59,7 @@ namespace JalteTec.RustPlus
 
         public AsyncOp StartRender(int maxSide, long quality)
         {
-            var self = this;
-            return AsyncOp.Start(delegate { return self.RenderJpeg(maxSide, quality); });
+            return AsyncOp.Start(delegate { return RenderJpeg(maxSide, quality); });
         }
 
         /// <summary>Клетка Rust для точки мира: буква по X + число по Y. Пусто вне карты.</summary>
@@ -136,8 +135,8 @@ namespace JalteTec.RustPlus
                 double realH = this.Height > 0 ? this.Height : src.Height;
                 // The source bitmap can differ in size from the declared Width/Height; these
                 // ratios map declared pixels to source pixels when cropping.
-                double mapScale = (double)src.Width / realW;
-                double scaleY = (double)src.Height / realH;
+                double scaleX = src.Width / realW;
+                double scaleY = src.Height / realH;
                 double ocean = this.Ocean;
                 // The land spans the declared width minus an ocean border on each side. A MapSize
                 // of 0 leaves pixPerM at 0, which skips cropping, the grid and every marker.
@@ -187,8 +186,8 @@ namespace JalteTec.RustPlus
                     g.PixelOffsetMode = PixelOffsetMode.HighQuality;
                     g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
                     g.Clear(Color.FromArgb(11, 11, 12));
-                    using (var ocean2 = new SolidBrush(Color.FromArgb(18, 64, 77)))
-                        g.FillRectangle(ocean2, 0, head, outW, outH);
+                    using (var oceanBrush = new SolidBrush(Color.FromArgb(18, 64, 77)))
+                        g.FillRectangle(oceanBrush, 0, head, outW, outH);
 
                     using (var attr = new ImageAttributes())
                     {
@@ -197,21 +196,20 @@ namespace JalteTec.RustPlus
                         attr.SetWrapMode(WrapMode.TileFlipXY);
                         g.DrawImage(src,
                             new Rectangle(0, head, outW, outH),
-                            (float)(cropX * mapScale), (float)(cropY * scaleY),
-                            (float)(rw * mapScale), (float)(rh * scaleY),
+                            (float)(cropX * scaleX), (float)(cropY * scaleY),
+                            (float)(rw * scaleX), (float)(rh * scaleY),
                             GraphicsUnit.Pixel, attr);
                     }
 
-                    FontFamily ff = fam;
                     // World metres to output pixels: offset by the ocean, flip Y from the bottom,
                     // subtract the crop, scale, then shift below the title strip.
                     Func<double, double, PointF> P = (wx, wy) =>
                     {
                         double bx = wx * pixPerM + ocean;
-                        double byy = realH - (wy * pixPerM + ocean);
+                        double by = realH - (wy * pixPerM + ocean);
                         // Both axes use the single scale factor, so non-square crops stay
                         // undistorted.
-                        return new PointF((float)((bx - cropX) * scale), (float)((byy - cropY) * scale) + head);
+                        return new PointF((float)((bx - cropX) * scale), (float)((by - cropY) * scale) + head);
                     };
 
                     // Сетка Rust + буквенно-цифровой код клетки: A0, B14 и т.д.
@@ -229,7 +227,7 @@ namespace JalteTec.RustPlus
                             }
                         }
 
-                        using (var markFont = MakeFont(ff, 16 * u))
+                        using (var markFont = MakeFont(fam, 16 * u))
                         {
                             foreach (var m in this.marks)
                             {
@@ -249,7 +247,7 @@ namespace JalteTec.RustPlus
 
                     if (head > 0)
                     {
-                        using (var f = MakeFont(ff, 19 * u))
+                        using (var f = MakeFont(fam, 19 * u))
                         using (var br = new SolidBrush(Color.FromArgb(242, 242, 240)))
                         {
                             SizeF sz = g.MeasureString(this.Title, f);
@@ -264,14 +262,14 @@ namespace JalteTec.RustPlus
         // Сторона клетки сетки в метрах мира.
         public const double GridCell = 146.28571428571428;
 
-        private void DrawGrid(Graphics g, Func<double, double, PointF> P, double cellPx0, FontFamily fam, float u)
+        private void DrawGrid(Graphics g, Func<double, double, PointF> P, double pxPerMetre, FontFamily fam, float u)
         {
             double grid = GridSize(this.MapSize);
             int cells = (int)Math.Floor(grid / GridCell);
             PointF o = P(0, 0);
-            // cellPx0 is already pixels per metre times the output scale, so step is one cell in
+            // pxPerMetre is already pixels per metre times the output scale, so step is one cell in
             // output pixels.
-            float step = (float)(GridCell * cellPx0);
+            float step = (float)(GridCell * pxPerMetre);
             // The grid grows upward from the world origin at the bottom left, and row 0 is the top
             // row, matching GridName.
             float top = o.Y - cells * step;
@@ -323,18 +321,18 @@ namespace JalteTec.RustPlus
             using (var br = new SolidBrush(col))
             using (var outline = new Pen(Color.FromArgb(11, 11, 12), 1.5f * u))
             {
-                float s1 = 11 * u;
+                float size = 11 * u;
                 switch (m.Kind)
                 {
                     case "small":
-                        s1 = 8 * u;
-                        g.FillRectangle(br, p.X - s1 / 2, p.Y - s1 / 2, s1, s1);
-                        g.DrawRectangle(outline, p.X - s1 / 2, p.Y - s1 / 2, s1, s1);
+                        size = 8 * u;
+                        g.FillRectangle(br, p.X - size / 2, p.Y - size / 2, size, size);
+                        g.DrawRectangle(outline, p.X - size / 2, p.Y - size / 2, size, size);
                         break;
                     case "circle":
-                        s1 = 14 * u;
-                        g.FillEllipse(br, p.X - s1 / 2, p.Y - s1 / 2, s1, s1);
-                        g.DrawEllipse(outline, p.X - s1 / 2, p.Y - s1 / 2, s1, s1);
+                        size = 14 * u;
+                        g.FillEllipse(br, p.X - size / 2, p.Y - size / 2, size, size);
+                        g.DrawEllipse(outline, p.X - size / 2, p.Y - size / 2, size, size);
                         break;
                     case "ship":
                         GraphicsState gs = g.Save();
@@ -353,13 +351,13 @@ namespace JalteTec.RustPlus
                         // A cross has no fill or outline and uses the default 11·u size.
                         using (var cp = new Pen(col, 3 * u))
                         {
-                            g.DrawLine(cp, p.X - s1 / 2, p.Y - s1 / 2, p.X + s1 / 2, p.Y + s1 / 2);
-                            g.DrawLine(cp, p.X + s1 / 2, p.Y - s1 / 2, p.X - s1 / 2, p.Y + s1 / 2);
+                            g.DrawLine(cp, p.X - size / 2, p.Y - size / 2, p.X + size / 2, p.Y + size / 2);
+                            g.DrawLine(cp, p.X + size / 2, p.Y - size / 2, p.X - size / 2, p.Y + size / 2);
                         }
                         break;
                     default:
-                        g.FillRectangle(br, p.X - s1 / 2, p.Y - s1 / 2, s1, s1);
-                        g.DrawRectangle(outline, p.X - s1 / 2, p.Y - s1 / 2, s1, s1);
+                        g.FillRectangle(br, p.X - size / 2, p.Y - size / 2, size, size);
+                        g.DrawRectangle(outline, p.X - size / 2, p.Y - size / 2, size, size);
                         break;
                 }
             }

@@ -143,35 +143,33 @@ namespace JalteTec.RustPlus
 			byte[] d = frame.RayData ?? new byte[0];
 			// Each ray consumes two shorts of the position table, so both the table length and the
 			// offset are doubled.
-			int num = 2 * width * height, sampleOffset = 2 * frame.SampleOffset;
-			// Brings a negative offset into [0, num); num is even, so the offset stays even.
-			// Example: num 20, offset −6 becomes 14.
-			if (sampleOffset < 0) sampleOffset = ((sampleOffset % num) + num) % num;
+			int tableLength = 2 * width * height, sampleOffset = 2 * frame.SampleOffset;
+			// Brings a negative offset into [0, tableLength); tableLength is even, so the offset stays even.
+			// Example: tableLength 20, offset −6 becomes 14.
+			if (sampleOffset < 0) sampleOffset = ((sampleOffset % tableLength) + tableLength) % tableLength;
 			int i = 0;
 			// 64-slot cache of recently seen rays. The short codes below refer back into it by a
 			// 6-bit index, so it starts zeroed for each frame.
 			int[] lastDist = new int[64], lastAlign = new int[64], lastMat = new int[64];
-			int length = d.Length;
 			const int END = 255, BIAS = 127;
 			// Stops one byte before the end, so a lone trailing byte is never read as a ray. Reads
 			// past the end inside a ray return 0 through At.
-			while (i < length - 1)
+			while (i < d.Length - 1)
 			{
-				int start = i++;
-				int b0 = d[start];
-				int raydist, rayAlign, rayMat;
+				int b0 = d[i++];
+				int rayDist, rayAlign, rayMat;
 				if (b0 == END)
 				{
 					int b1 = At(d, i++), b2 = At(d, i++), b3 = At(d, i++);
 					// Distance is 10 bits: 8 from b1 plus the top 2 of b2. The low 6 bits of b2
 					// are alignment.
-					raydist = (b1 << 2) | (b2 >> 6);
+					rayDist = (b1 << 2) | (b2 >> 6);
 					rayAlign = b2 & 63;
 					rayMat = b3;
 					// The slot is a hash of the decoded values. It must match the encoder's
 					// formula, or later references read the wrong cached ray.
-					int index = (3 * (raydist / 128) + 5 * (rayAlign / 16) + 7 * rayMat) & 63;
-					lastDist[index] = raydist; lastAlign[index] = rayAlign; lastMat[index] = rayMat;
+					int index = (3 * (rayDist / 128) + 5 * (rayAlign / 16) + 7 * rayMat) & 63;
+					lastDist[index] = rayDist; lastAlign[index] = rayAlign; lastMat[index] = rayMat;
 				}
 				else
 				{
@@ -179,24 +177,24 @@ namespace JalteTec.RustPlus
 					if (tag == 0)
 					{
 						int index = b0 & 63;
-						raydist = lastDist[index]; rayAlign = lastAlign[index]; rayMat = lastMat[index];
+						rayDist = lastDist[index]; rayAlign = lastAlign[index]; rayMat = lastMat[index];
 					}
 					else if (tag == 64)
 					{
 						int index = b0 & 63;
-						int biod = At(d, i++);
+						int deltas = At(d, i++);
 						// The upper 5 bits of the delta byte give a distance delta of −15..+16,
 						// and the lower 3 bits give an alignment delta of −3..+4.
-						raydist = lastDist[index] + ((biod >> 3) - 15);
-						rayAlign = lastAlign[index] + ((biod & 7) - 3);
+						rayDist = lastDist[index] + ((deltas >> 3) - 15);
+						rayAlign = lastAlign[index] + ((deltas & 7) - 3);
 						rayMat = lastMat[index];
 					}
 					else if (tag == 128)
 					{
 						int index = b0 & 63;
-						int d7 = At(d, i++);
+						int distDelta = At(d, i++);
 						// One byte of distance delta, biased by 127, gives a range of −127..+128.
-						raydist = lastDist[index] + (d7 - BIAS);
+						rayDist = lastDist[index] + (distDelta - BIAS);
 						rayAlign = lastAlign[index];
 						rayMat = lastMat[index];
 					}
@@ -205,23 +203,23 @@ namespace JalteTec.RustPlus
 						// Tag 192 packs the material into the low 6 bits of the first byte, so
 						// this form is one byte shorter than the 0xFF form.
 						int b1 = At(d, i++), b2 = At(d, i++);
-						raydist = (b1 << 2) | (b2 >> 6);
+						rayDist = (b1 << 2) | (b2 >> 6);
 						rayAlign = b2 & 63;
 						rayMat = b0 & 63;
-						int index = (3 * (raydist / 128) + 5 * (rayAlign / 16) + 7 * rayMat) & 63;
-						lastDist[index] = raydist; lastAlign[index] = rayAlign; lastMat[index] = rayMat;
+						int index = (3 * (rayDist / 128) + 5 * (rayAlign / 16) + 7 * rayMat) & 63;
+						lastDist[index] = rayDist; lastAlign[index] = rayAlign; lastMat[index] = rayMat;
 					}
 				}
 				// The offset wraps so a ray count larger than the frame cycles through the table
 				// again instead of indexing past it.
-				sampleOffset %= num;
+				sampleOffset %= tableLength;
 				int x = samplePositions[sampleOffset++];
 				int y = samplePositions[sampleOffset++];
 				int p = x + y * width;
 				// Guards against coordinates outside the frame.
 				if (p >= 0 && p < has.Length)
 				{
-					dist[p] = raydist; align[p] = rayAlign; mat[p] = rayMat; has[p] = true;
+					dist[p] = rayDist; align[p] = rayAlign; mat[p] = rayMat; has[p] = true;
 				}
 			}
 		}
