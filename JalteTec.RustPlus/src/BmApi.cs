@@ -17,13 +17,13 @@ namespace JalteTec.RustPlus
         /// Orders name entries newest lastSeen first, so the first copy of a duplicated name kept
         /// later is its most recent sighting.
         /// </summary>
-        private static readonly Comparison<KeyValuePair<string, DateTime>> desc =
+        private static readonly Comparison<KeyValuePair<string, DateTime>> byLastSeenDesc =
             (x, y) => y.Value.CompareTo(x.Value);
         /// <summary>
         /// Newest session first; the sort compares start times only, so sessions sharing a start
         /// keep no fixed order.
         /// </summary>
-        private static readonly Comparison<PlayerSession> desc2 =
+        private static readonly Comparison<PlayerSession> byStartDesc =
             (x, y) => y.StartUtc.CompareTo(x.StartUtc);
 
         /// <summary>
@@ -184,10 +184,10 @@ namespace JalteTec.RustPlus
             if (p.Id == null) return null;
             p.Name = TrackerUtil.JStr(Json.GetObject(o, "attributes"), "name");
             HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
-            List<object> body = RelData(o, "servers");
-            if (body != null)
+            List<object> serverRels = RelData(o, "servers");
+            if (serverRels != null)
             {
-                foreach (object ro in body)
+                foreach (object ro in serverRels)
                 {
                     Dictionary<string, object> rel = ro as Dictionary<string, object>;
                     string sid = TrackerUtil.JStr(rel, "id");
@@ -233,7 +233,7 @@ namespace JalteTec.RustPlus
                 else if (type == "steamID" && SteamIds.IsId64(idf))
                     p.SteamId = idf;
             }
-            names.Sort(desc);
+            names.Sort(byLastSeenDesc);
             HashSet<string> distinct = new HashSet<string>(StringComparer.Ordinal);
             foreach (KeyValuePair<string, DateTime> nm in names)
                 if (distinct.Add(nm.Key)) p.Names.Add(nm);
@@ -296,17 +296,17 @@ namespace JalteTec.RustPlus
                     Json.GetObject(Json.GetObject(Json.GetObject(r, "relationships"),
                     "server"), "data");
                 string svid = TrackerUtil.JStr(sv, "id");
-                Dictionary<string, object> s2;
-                if (svid != null && inc.TryGetValue(Key("server", svid), out s2))
+                Dictionary<string, object> resObj;
+                if (svid != null && inc.TryGetValue(Key("server", svid), out resObj))
                 {
-                    BmServer sr = ServerFrom(s2);
+                    BmServer sr = ServerFrom(resObj);
                     // An unresolved server leaves the name and address null while the session
                     // itself is still kept.
                     if (sr != null) { s.ServerName = sr.Name; s.ServerAddress = sr.Address; }
                 }
                 list.Add(s);
             }
-            list.Sort(desc2);
+            list.Sort(byStartDesc);
             return list;
         }
 

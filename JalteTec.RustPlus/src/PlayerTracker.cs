@@ -494,7 +494,7 @@ namespace JalteTec.RustPlus
                 Array.Copy(list, start, part, 0, count);
                 TrkResponse r = Get(c, SummaryUrl(c, string.Join(",", part)), "Steam", null);
                 string problem = null;
-                List<SteamSummary> list1 = null;
+                List<SteamSummary> summaries = null;
                 if (r.NetError != null) problem = r.NetError;
                 else if (r.Status == 401 || r.Status == 403) { rejected = true; return result; }
                 else if (r.Status == 429) problem = "Steam ограничил частоту запросов";
@@ -502,15 +502,15 @@ namespace JalteTec.RustPlus
                     + r.Status.ToString(CultureInfo.InvariantCulture) + ")";
                 else
                 {
-                    list1 = SteamApi.ParseSummaries(r.Body);
-                    if (list1 == null) problem = "Steam прислал непонятный ответ";
+                    summaries = SteamApi.ParseSummaries(r.Body);
+                    if (summaries == null) problem = "Steam прислал непонятный ответ";
                 }
                 // Only the last failing batch's message survives in error, but every player in
                 // each failing batch gets a failed observation.
                 if (problem != null) error = problem;
 
                 var got = new Dictionary<string, SteamSummary>(StringComparer.Ordinal);
-                if (list1 != null) foreach (SteamSummary s in list1) got[s.SteamId] = s;
+                if (summaries != null) foreach (SteamSummary s in summaries) got[s.SteamId] = s;
                 foreach (string id in part)
                 {
                     if (problem != null) result.Add(PlayerObservation.Failed(id, problem));
@@ -590,8 +590,8 @@ namespace JalteTec.RustPlus
                     // The remaining wait for each player is its last fetch plus the interval minus
                     // now; a player never fetched counts as 0, and the result is floored at 1000
                     // ms.
-                    long age = st.LastFetchMs < 0 ? 0 : (st.LastFetchMs + dueMs - now);
-                    if (age < result) result = age;
+                    long remaining = st.LastFetchMs < 0 ? 0 : (st.LastFetchMs + dueMs - now);
+                    if (remaining < result) result = remaining;
                 }
             }
             return Math.Max(1000, result);
@@ -685,9 +685,9 @@ namespace JalteTec.RustPlus
             if (c.UseA2S && entry != null && Alive(c)) session = A2sSession(c, entry, o.Name);
             if (o.BmServerId != null && Alive(c))
             {
-                BmMatch ms = Match(c, o.SteamId, o.Name, o.BmServerId, session < 0);
-                if (session < 0 && ms != null && ms.SessionStartUtc != DateTime.MinValue)
-                    session = (int)Math.Max(0, (DateTime.UtcNow - ms.SessionStartUtc).TotalSeconds);
+                BmMatch match = Match(c, o.SteamId, o.Name, o.BmServerId, session < 0);
+                if (session < 0 && match != null && match.SessionStartUtc != DateTime.MinValue)
+                    session = (int)Math.Max(0, (DateTime.UtcNow - match.SessionStartUtc).TotalSeconds);
             }
             o.SessionSeconds = session;
         }
@@ -719,12 +719,12 @@ namespace JalteTec.RustPlus
                     guess = BmApi.OnlineServer(p);
                     if (p != null && guess == null && Alive(c))
                     {
-                        BmCall c2 = BmGet(c, c.BmBase + "/players/" + Esc(p.Id) + "?include=server");
-                        BmPlayer p2 = c2.Status == 200 ? BmApi.ParsePlayer(c2.Body) : null;
+                        BmCall profileCall = BmGet(c, c.BmBase + "/players/" + Esc(p.Id) + "?include=server");
+                        BmPlayer profile = profileCall.Status == 200 ? BmApi.ParsePlayer(profileCall.Body) : null;
                         // The second lookup is accepted only if BattleMetrics shows no Steam id or
                         // the same one, so a namesake's server is not taken.
-                        if (p2 != null && (p2.SteamId == null || p2.SteamId == o.SteamId))
-                            guess = BmApi.OnlineServer(p2);
+                        if (profile != null && (profile.SteamId == null || profile.SteamId == o.SteamId))
+                            guess = BmApi.OnlineServer(profile);
                     }
                     // The BattleMetrics player id is kept only with a found server; a miss is
                     // cached with both null for the TTL.
@@ -880,8 +880,8 @@ namespace JalteTec.RustPlus
             if (e.PlayersAtMs < 0 || NowMs - e.PlayersAtMs >= A2sTtlMs)
             {
                 byte[] pkt = A2sQuery(c, e, 0x55);
-                bool final;
-                e.PlayersList = pkt == null ? null : A2S.ParsePlayers(pkt, out final);
+                bool truncated;
+                e.PlayersList = pkt == null ? null : A2S.ParsePlayers(pkt, out truncated);
                 e.PlayersAtMs = NowMs;
             }
             A2sPlayer match = A2S.MatchName(e.PlayersList, name);
@@ -948,8 +948,7 @@ namespace JalteTec.RustPlus
         public AsyncOp StartResolve(string input)
         {
             Ctx c = MakeCtx(-1);
-            string raw = input;
-            return AsyncOp.Start(() => Resolve(c, raw));
+            return AsyncOp.Start(() => Resolve(c, input));
         }
 
         ResolveResult Resolve(Ctx c, string input)
@@ -1003,11 +1002,11 @@ namespace JalteTec.RustPlus
                         return r;
                     }
                 }
-                SteamXmlProfile xp2;
-                string e2 = GetXml(c, c.CommBase + "/profiles/" + id64 + "/?xml=1", out xp2);
-                if (e2 != null) { r.Error = xp2 != null && xp2.NotFound ? "Такого профиля нет" : e2; return r; }
-                r.Name = xp2.Name;
-                r.AvatarUrl = xp2.AvatarMedium;
+                SteamXmlProfile profile;
+                string error = GetXml(c, c.CommBase + "/profiles/" + id64 + "/?xml=1", out profile);
+                if (error != null) { r.Error = profile != null && profile.NotFound ? "Такого профиля нет" : error; return r; }
+                r.Name = profile.Name;
+                r.AvatarUrl = profile.AvatarMedium;
                 return r;
             }
             catch (Exception ex) { r.Error = "Не получилось: " + ex.Message; return r; }
@@ -1089,7 +1088,7 @@ namespace JalteTec.RustPlus
                     if (s.SteamId == id) { if (s.Name != null) name = s.Name; d.AccountCreatedUtc = s.TimeCreatedUtc; }
             }
 
-            TrkResponse st = Get(c, c.SteamBase + "/ISteamUserStats/GetUserStatsForGame/v0002/?appid=252490"
+            TrkResponse st = Get(c, c.SteamBase + "/ISteamUserStats/GetUserStatsForGame/v0002/?appid=" + SteamXml.RustAppId
                 + "&key=" + Esc(c.Key) + "&steamid=" + id, "Steam", null);
             Dictionary<string, double> stats = st.NetError == null && st.Status == 200
                 ? SteamApi.ParseStats(st.Body) : null;
@@ -1111,12 +1110,12 @@ namespace JalteTec.RustPlus
             else d.StatsNote = "игрок скрыл игровые данные";
 
             TrkResponse ow = Get(c, c.SteamBase + "/IPlayerService/GetOwnedGames/v0001/?key=" + Esc(c.Key)
-                + "&steamid=" + id + "&include_played_free_games=1&appids_filter[0]=252490", "Steam", null);
-            int forever, two;
-            if (ow.NetError == null && ow.Status == 200 && SteamApi.ParseOwnedRust(ow.Body, out forever, out two))
+                + "&steamid=" + id + "&include_played_free_games=1&appids_filter[0]=" + SteamXml.RustAppId, "Steam", null);
+            int forever, twoWeeks;
+            if (ow.NetError == null && ow.Status == 200 && SteamApi.ParseOwnedRust(ow.Body, out forever, out twoWeeks))
             {
                 d.RustMinutes = forever;
-                d.Rust2WeeksMinutes = two;
+                d.Rust2WeeksMinutes = twoWeeks;
             }
 
             TrkResponse bn = Get(c, c.SteamBase + "/ISteamUser/GetPlayerBans/v1/?key=" + Esc(c.Key)

@@ -119,7 +119,7 @@ namespace JalteTec.RustPlus
             string displayName = string.IsNullOrEmpty(o.Name) ? null : o.Name;
             // Событие несёт имя с прошлого прохода, пока игрок не засветился, так как его текущее
             // имя мы узнаём только из ответа сервера.
-            string ev = displayName ?? l.Name ?? o.SteamId;
+            string shownName = displayName ?? l.Name ?? o.SteamId;
 
             // Смена ника фиксируется только для уже наблюдавшегося игрока.
             if (l.Observed && displayName != null && !string.IsNullOrEmpty(l.Name) && displayName != l.Name)
@@ -190,16 +190,16 @@ namespace JalteTec.RustPlus
                 TrackerEvent te = null;
                 if (rust && !wasRust)
                 {
-                    te = Ev("join", o, ev, nowUtc, ev + " зашёл в Rust" + (server != null ? " · " + server : string.Empty) + guess);
+                    te = Ev("join", o, shownName, nowUtc, shownName + " зашёл в Rust" + (server != null ? " · " + server : string.Empty) + guess);
                 }
                 else if (serverChanged)
                 {
-                    te = Ev("server", o, ev, nowUtc, ev + " перешёл на сервер " + (server ?? addr) + guess);
+                    te = Ev("server", o, shownName, nowUtc, shownName + " перешёл на сервер " + (server ?? addr) + guess);
                     te.PrevServerName = ServerLabel(l.ServerName, l.Address);
                 }
                 else if (!rust && wasRust)
                 {
-                    te = Ev("leave", o, ev, nowUtc, ev + " вышел из Rust");
+                    te = Ev("leave", o, shownName, nowUtc, shownName + " вышел из Rust");
                     te.PrevServerName = ServerLabel(l.ServerName, l.Address);
                 }
                 else if (!rust && l.Status != null)
@@ -208,11 +208,11 @@ namespace JalteTec.RustPlus
                     bool curOff = st == "offline";
                     if (prevOff && !curOff)
                     {
-                        te = Ev("online", o, ev, nowUtc, ev + " в сети Steam" + (st == "game" && !string.IsNullOrEmpty(o.GameName) ? " · " + o.GameName : string.Empty));
+                        te = Ev("online", o, shownName, nowUtc, shownName + " в сети Steam" + (st == "game" && !string.IsNullOrEmpty(o.GameName) ? " · " + o.GameName : string.Empty));
                     }
                     else if (!prevOff && curOff)
                     {
-                        te = Ev("offline", o, ev, nowUtc, ev + " вышел из сети");
+                        te = Ev("offline", o, shownName, nowUtc, shownName + " вышел из сети");
                     }
                 }
                 if (te != null)
