@@ -479,10 +479,7 @@ namespace JalteTec.RustPlus
 
         public static AsyncOp StartGetMe(string token)
         {
-            // The token is copied into a local so the delegate captures that value when the
-            // operation starts.
-            string t = token;
-            return AsyncOp.Start(delegate { return (object)GetMe(t); });
+            return AsyncOp.Start(delegate { return GetMe(token); });
         }
     }
 }
